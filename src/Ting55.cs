@@ -63,7 +63,7 @@ namespace CYDERA.Framework.Ting
                 sHtml = sHtml.Replace("<span style=\"color:red;\">", "");
 
                 //正则查找
-                Match mPageCount = Regex.Match(sHtml, "<span>页次 1/(?<PageCount>[\\d]*)</span>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                Match mPageCount = Regex.Match(sHtml, "<span>页次 [\\d]+/(?<PageCount>[\\d]*)</span>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 MatchCollection mc = Regex.Matches(sHtml, "<a href=\"/book/(?<Number>[\\d]*)\"><dl><dt><img src=\"(?<ImagePath>[\\s\\S]*?)\" alt=\"(?<Title>[\\s\\S]*?)\" width=\"75\" height=\"100\"></dt><dd><h3>[\\s\\S]*?</h3><p>作者：(?<Author>[\\s\\S]*?)</p><p>播音：(?<Announcer>[\\s\\S]*?)</p><p>状态：(?<Status>[\\u4e00-\\u9fa5]*)</p></dd></dl></a>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 if (mc.Count > 0 && mPageCount.Success)
                 {
