@@ -12,7 +12,6 @@ import os
 import re
 import socketserver
 import struct
-import sys
 import threading
 
 PORT = 11433
