@@ -90,10 +90,11 @@ namespace CYDERA.Framework.Misc
         /// </summary>
         public static string Post(string url, List<DictionaryEntry> data, Encoding encoding, string referer)
         {
+            Encoding formEncoding = encoding ?? Encoding.UTF8;
             List<string> pairs = new List<string>();
             foreach (DictionaryEntry entry in data)
             {
-                pairs.Add(HttpUtility.UrlEncode(Convert.ToString(entry.Key), encoding ?? Encoding.UTF8) + "=" + HttpUtility.UrlEncode(Convert.ToString(entry.Value), encoding ?? Encoding.UTF8));
+                pairs.Add(HttpUtility.UrlEncode(Convert.ToString(entry.Key), formEncoding) + "=" + HttpUtility.UrlEncode(Convert.ToString(entry.Value), formEncoding));
             }
             return GetHtml(url, string.Join("&", pairs), null, encoding, referer);
         }
