@@ -180,7 +180,8 @@ namespace CYDERA.Framework.Ting
                             // this call.
                             ServiceHelper.SetAllowUnsafeHeaderParsing20(true);
                             // The chapter page is sent as the referer for the player endpoint.
-                            JObject jo123 = JObject.Parse(ServiceHelper.Post("http://m.ting56.com/fonhen_player/tingchina.php", args, Encoding.UTF8, string.Format("http://m.ting56.com/video/{0}.html", Number)));
+                            string sJson = ServiceHelper.Post("http://m.ting56.com/fonhen_player/tingchina.php", args, Encoding.UTF8, string.Format("http://m.ting56.com/video/{0}.html", Number));
+                            JObject jo123 = sJson != "" ? JObject.Parse(sJson) : null;
                             if (jo123 != null && jo123["status"].ToString() == "1")
                             {
                                 return jo123["url"].ToString();
@@ -191,8 +192,8 @@ namespace CYDERA.Framework.Ting
                             // Removes the port suffix from direct links.
                             return play[0].Replace(":82", "");
                         }
-                        // Reached when the player endpoint gives no status of 1; the undecoded
-                        // first field is returned.
+                        // Reached when the player endpoint fails or gives no status of 1; the
+                        // undecoded first field is returned.
                         return play[0];
                     }
                 }

@@ -8,7 +8,8 @@ and are answered over TLS with the certificate that with-stubs makes (argv: cert
 `sites.py --https-hosts` prints the hosts that certificate must name. Any other host or path
 gets 404. Rules of the catalogue's link branches, by chapter number n: Ting55 answers ourl for
 odd n and only url for even n; Ting56 gives a direct ":82" link for odd n and a "tc" one for
-even n; Ting89 gives an absolute link for odd n and one resolved by iOS.php for even n.
+even n, whose player endpoint answers 404 for a chapter the catalogue marks "gone"; Ting89
+gives an absolute link for odd n and one resolved by iOS.php for even n.
 """
 import json
 import math
@@ -147,6 +148,8 @@ def ting56(method, path, query, form, headers):
     if method == "POST" and path == "/fonhen_player/tingchina.php":
         m = re.fullmatch(r"yousheng/(\d+)/play_\1_(\d+)\.htm", form.get("url", ""))
         referer = re.fullmatch(r"http://m\.ting56\.com/video/(\d+)-\d+-(\d+)\.html", headers.get("Referer", ""))
+        if m and chapter(m[1], m[2]) and chapter(m[1], m[2]).get("gone"):
+            return 404, "text/plain", b"not found"
         if m and referer and referer.groups() == m.groups() and chapter(m[1], m[2]):
             return js({"status": 1, "url": chapter(m[1], m[2])["link"]})
         return js({"status": 0, "url": ""})

@@ -121,6 +121,12 @@ namespace CYDERA.Framework.Ting.Tests
             Assert.Equal((string)Book(book.ID)["chapters"][1]["link"], site.GetDownloadUrl(chapters[1].DownUrl));
         }
 
+        [Fact]
+        public void Ting56GivesTheUnresolvedLinkWhenThePlayerEndpointFails()
+        {
+            Assert.Equal("yousheng/2002/2", new Ting56().GetDownloadUrl("2002-0-2"));
+        }
+
         [Theory]
         [InlineData(typeof(PingShu8), "999901")]
         [InlineData(typeof(Ting55), "1001-9")]
