@@ -148,10 +148,11 @@ def ting56(method, path, query, form, headers):
     if method == "POST" and path == "/fonhen_player/tingchina.php":
         m = re.fullmatch(r"yousheng/(\d+)/play_\1_(\d+)\.htm", form.get("url", ""))
         referer = re.fullmatch(r"http://m\.ting56\.com/video/(\d+)-\d+-(\d+)\.html", headers.get("Referer", ""))
-        if m and chapter(m[1], m[2]) and chapter(m[1], m[2]).get("gone"):
+        c = chapter(m[1], m[2]) if m else None
+        if c and c.get("gone"):
             return 404, "text/plain", b"not found"
-        if m and referer and referer.groups() == m.groups() and chapter(m[1], m[2]):
-            return js({"status": 1, "url": chapter(m[1], m[2])["link"]})
+        if c and referer and referer.groups() == m.groups():
+            return js({"status": 1, "url": c["link"]})
         return js({"status": 0, "url": ""})
 
 
