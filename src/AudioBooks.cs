@@ -54,7 +54,7 @@ namespace CYDERA.Framework.Ting
 			 });
             // The return value is read after execution; the cast assumes the procedure always
             // returns an integer.
-            return (int)returnpara.Value != 0 ? true : false;
+            return (int)returnpara.Value != 0;
         }
     }
 }

@@ -70,7 +70,7 @@ namespace CYDERA.Framework.Ting
                 // a page with books but no pager text returns an empty list.
                 if (mc.Count > 0 && mPageCount.Success)
                 {
-                    _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value.ToString());
+                    _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value);
                     // An estimate, not a real count: every page is assumed full, e.g. 4 pages × 25
                     // = 100 even if the last page holds fewer.
                     _recordcount = (int)Math.Ceiling(_pagecount * _pagesize * 1M);
@@ -143,7 +143,7 @@ namespace CYDERA.Framework.Ting
                 if (string.IsNullOrEmpty(ab.Announcer))
                 {
                     Match manc = Regex.Match(sHtml, "<div>播讲：<span><a href=\"../search/1.asp\\?keyword=[\\s\\S]+?\">(?<Announcer>[\\s\\S]+?)</a> </span>　作者：", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                    if (manc.Success == true)
+                    if (manc.Success)
                     {
                         // Several announcers come as consecutive links; turning each closing tag
                         // into " / " leaves them separated by slashes.

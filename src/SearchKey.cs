@@ -46,7 +46,7 @@ namespace CYDERA.Framework.Ting
 				 Data.Helper.NewParameter("@IP",_ip),
 				 returnpara
 			 });
-            return (int)returnpara.Value != 0 ? true : false;
+            return (int)returnpara.Value != 0;
         }
     }
 }

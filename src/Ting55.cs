@@ -67,7 +67,7 @@ namespace CYDERA.Framework.Ting
                 MatchCollection mc = Regex.Matches(sHtml, "<a href=\"/book/(?<Number>[\\d]*)\"><dl><dt><img src=\"(?<ImagePath>[\\s\\S]*?)\" alt=\"(?<Title>[\\s\\S]*?)\" width=\"75\" height=\"100\"></dt><dd><h3>[\\s\\S]*?</h3><p>作者：(?<Author>[\\s\\S]*?)</p><p>播音：(?<Announcer>[\\s\\S]*?)</p><p>状态：(?<Status>[\\u4e00-\\u9fa5]*)</p></dd></dl></a>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 if (mc.Count > 0 && mPageCount.Success)
                 {
-                    _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value.ToString());
+                    _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value);
                     // Assumes every page is full, e.g. 3 pages × 20 = 60 records.
                     _recordcount = (int)Math.Ceiling(_pagecount * _pagesize * 1M);
 

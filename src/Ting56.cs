@@ -62,7 +62,7 @@ namespace CYDERA.Framework.Ting
                 MatchCollection mc = Regex.Matches(sHtml, "<div class=\"list-ov-tw\"><div class=\"list-ov-t\"><a href=\"/mp3/(?<Number>[\\d]*).html\"><img src=\"css/b_g.gif\" original=\"(?<ImagePath>[\\s\\S]*?)\" width=\"75\" height=\"100\"></a></div><div class=\"list-ov-w\"><span class=\"bt\"><a href=\"/mp3/[\\d]*.html\">(?<Title>[\\s\\S]*?)</a></span><span class=\"zz\">作者：(?<Author>[\\s\\S]*?)</span><span class=\"zz\">播音：(?<Announcer>[\\s\\S]*?)</span><span class=\"nr\">", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 if (mc.Count > 0 && mPageCount.Success)
                 {
-                    _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value.ToString());
+                    _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value);
                     // Assumes every page is full, e.g. 5 pages × 30 = 150.
                     _recordcount = (int)Math.Ceiling(_pagecount * _pagesize * 1M);
                     foreach (Match m in mc)
@@ -160,7 +160,7 @@ namespace CYDERA.Framework.Ting
                     string ss = "";
                     for (int i = 1, c = s.Length; i < c; i++)
                     {
-                        ss += ((char)int.Parse(s[i])).ToString();
+                        ss += (char)int.Parse(s[i]);
                     }
                     // The decoded text must have exactly three '&' parts; the third says which way
                     // the link is resolved.

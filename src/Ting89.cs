@@ -79,7 +79,7 @@ namespace CYDERA.Framework.Ting
                     MatchCollection mc = Regex.Matches(html,"<div class=\"bookbox\" bookid=\"(?<Number>[\\d]*)\"><div class=\"bookimg\"><img src=\"http://cdn1.tinggs.com/pic/dc.gif\" orgsrc=\"http://cdn1.tinggs.com/pic/upload/(?<ImagePath>([\\d]{4}-[\\d]{1,2}/)?[\\d]*.[\\w]*)\"></div><div class=\"bookinfo\"><h4 class=\"bookname\">(?<Title>[\\s\\S]*?)</h4><div class=\"author\">作者：(?<Author>[\\s\\S]*?)&nbsp;&nbsp;&nbsp;播音:(?<Announcer>[\\s\\S]*?)</div><div class=\"cl0\"></div><div class=\"update\"><span>状态：</span>(?<Status>[\\u4e00-\\u9fa5]*)</div><div class=\"intro_line\"><span>简介：</span>(?<Summary>[\\s\\S]*?)</div></div></div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                     if (mc.Count > 0 && match.Success)
                     {
-                        _pagecount = int.Parse(match.Groups["RecordCount"].Value.ToString());
+                        _pagecount = int.Parse(match.Groups["RecordCount"].Value);
                         // The record count is only estimated as pages times page size, e.g. 5
                         // pages gives 60 even if the last page is partial.
                         _recordcount = (int)Math.Ceiling((decimal)_pagecount * (decimal)PageSize);                        
@@ -212,7 +212,7 @@ namespace CYDERA.Framework.Ting
                         }
                     }                  
                     // The line defaults to 0 when the key has no second part.
-                    string[] strarray = Number.Split('-'); ;
+                    string[] strarray = Number.Split('-');
                     string line = "0";
                     if (strarray.Length>1)
                     {
@@ -222,7 +222,6 @@ namespace CYDERA.Framework.Ting
                     // yields no link.
                     if (datas.Length > 2)
                     {
-                        html = "";
                        html = CYDERA.Framework.Misc.ServiceHelper.GetHtml(string.Format("http://down.ting89.com/ting89/js/play/iOS.php?id={0}&line={1}&from={2}&next=", datas[0], line, datas[2]));
                         if (html != "")
                         {

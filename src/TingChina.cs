@@ -158,16 +158,16 @@ namespace CYDERA.Framework.Ting
                         Match m = mc[i];
                         // A leading play-preview link is skipped, so IDs start at 1 and stay
                         // aligned with the page's link order.
-                        if (i == 0 && m.Groups["Title"].Value.ToString() == "开始试听")
+                        if (i == 0 && m.Groups["Title"].Value == "开始试听")
                         {
                             continue;
                         }
                         Sound s = new Sound();
                         s.ID = i;
-                        s.Title = m.Groups["Title"].Value.ToString();
+                        s.Title = m.Groups["Title"].Value;
                         // Stored as bookid_chapter, which GetDownloadUrl puts into the play page
                         // URL.
-                        s.DownUrl = string.Format("{0}_{1}",ab.ID,m.Groups["Number"].Value.ToString());
+                        s.DownUrl = string.Format("{0}_{1}",ab.ID,m.Groups["Number"].Value);
                         list.Add(s);
                     }
                 }

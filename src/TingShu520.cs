@@ -74,7 +74,7 @@ namespace CYDERA.Framework.Ting
             {
                 // Tabs and CRLF pairs are stripped and whitespace between tags collapsed so the
                 // single-line patterns below can match across the site's formatting.
-                html = html.Replace("\t","").Replace("\r\n",""); ;
+                html = html.Replace("\t","").Replace("\r\n","");
                 html = Regex.Replace(html, @">\s+<", "><");
                 Match match = Regex.Match(html, string.Format(@"共 (?<RecordCount>[\d]*) 条", HttpUtility.UrlEncode(Keyword, Encoding.GetEncoding("GB2312"))), RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 MatchCollection mc = Regex.Matches(html, @"<li><dl><dt class=""pic""><a href=""/book/book(?<Number>[\d]*).html"" target=""_blank"">" +
@@ -87,7 +87,7 @@ namespace CYDERA.Framework.Ting
                 // and the counts stay zero.
                 if (mc.Count > 0 && match.Success)
                 {
-                    _recordcount = int.Parse(match.Groups["RecordCount"].Value.ToString());
+                    _recordcount = int.Parse(match.Groups["RecordCount"].Value);
                     // Rounds up, e.g. 23 records at 10 per page gives 3 pages.
                     _pagecount = (int)Math.Ceiling((decimal)RecordCount / (decimal)PageSize);                  
                     foreach (Match m in mc)
@@ -170,7 +170,7 @@ namespace CYDERA.Framework.Ting
                 {
                     // The lazy capture stops before the closing brackets, so one bracket is added
                     // back; the text after the first comma is then parsed as a JSON string array.
-                    string data = matchSound.Groups["SoundList"].Value.ToString() + "]";
+                    string data = matchSound.Groups["SoundList"].Value + "]";
                     List<string> SoundList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(Regex.Unescape(data.Substring(data.IndexOf(",")+1)));
                     if (SoundList.Count>0)
 	                {

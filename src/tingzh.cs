@@ -105,7 +105,7 @@ namespace CYDERA.Framework.Ting
                     // book match. Otherwise the caller gets an empty list and zero totals.
                     if (mc.Count > 0 && m_count.Success)
                     {
-                        this._pagecount = int.Parse(m_count.Groups["RecordCount"].Value.ToString());
+                        this._pagecount = int.Parse(m_count.Groups["RecordCount"].Value);
                         // This is an estimate of full pages times page size. For example, 5 pages
                         // gives 5 * 12 = 60, even if the last page holds fewer books.
                         this._recordcount = (int)Math.Ceiling(this._pagecount * (decimal)this._pagesize);
@@ -240,7 +240,7 @@ namespace CYDERA.Framework.Ting
                 {
                     // The page hands the address to JavaScript unescape, so URL-decoding it gives
                     // the plain audio address.
-                    return HttpUtility.UrlDecode(m.Groups["url"].Value.ToString());
+                    return HttpUtility.UrlDecode(m.Groups["url"].Value);
                 }
             }
             return "";

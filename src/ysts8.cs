@@ -95,7 +95,7 @@ namespace CYDERA.Framework.Ting
                 // match. The y value becomes PageCount.
                 if (mc.Count > 0 && m_count.Success)
                 {
-                    this._pagecount = int.Parse(m_count.Groups["PageCount"].Value.ToString());
+                    this._pagecount = int.Parse(m_count.Groups["PageCount"].Value);
                     // RecordCount is an estimate, for example 3 pages * 40 = 120.
                     this._recordcount = this._pagecount * this._pagesize;
                     foreach (Match m in mc)
@@ -221,7 +221,7 @@ namespace CYDERA.Framework.Ting
                     CookieContainer cookie = new CookieContainer();  //cookie对象
                     cookie.Add(new Cookie("ASPSESSIONIDAGBTRRQR", "IMEPJKCDAHKBHDFAMOPCIAAL", "/", "www.ysts8.net"));
                     cookie.Add(new Cookie("my_play_history", "%u8BD5%u542C%u8BB0%u5F55%uFF1A%u90FD%u5E02%u65E0%u4E0A%u4ED9%u5C0A%20%u7B2C1%u96C6%2C/play_26930_51_1_1.html%7C%u8BD5%u542C%u8BB0%u5F55%uFF1A%u90FD%u5E02%u65E0%u4E0A%u4ED9%u5C0A%20%u7B2C229%u96C6%2C/play_26930_51_1_229.html", "/", "www.ysts8.net"));
-                    html = ServiceHelper.GetHtml(string.Format("https://www.ysts8.net/{0}", m.Groups["Url"].Value.ToString()), null, cookie, Encoding.GetEncoding("GB2312"), string.Format("https://www.ysts8.net/play_{0}.html", Number));
+                    html = ServiceHelper.GetHtml(string.Format("https://www.ysts8.net/{0}", m.Groups["Url"].Value), null, cookie, Encoding.GetEncoding("GB2312"), string.Format("https://www.ysts8.net/play_{0}.html", Number));
                     if (html != "")
                     {
                         html = html.Replace("\t", "").Replace("\r\n", "").Replace("&nbsp;|&nbsp;", "|");
