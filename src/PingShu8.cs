@@ -73,7 +73,7 @@ namespace CYDERA.Framework.Ting
                     _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value);
                     // An estimate, not a real count: every page is assumed full, e.g. 4 pages × 25
                     // = 100 even if the last page holds fewer.
-                    _recordcount = (int)Math.Ceiling(_pagecount * _pagesize * 1M);
+                    _recordcount = _pagecount * _pagesize;
                     foreach (Match m in mc)
                     {
                         AudioBooks ab = new AudioBooks();

@@ -69,7 +69,7 @@ namespace CYDERA.Framework.Ting
                 {
                     _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value);
                     // Assumes every page is full, e.g. 3 pages × 20 = 60 records.
-                    _recordcount = (int)Math.Ceiling(_pagecount * _pagesize * 1M);
+                    _recordcount = _pagecount * _pagesize;
 
                     foreach (Match m in mc)
                     {

@@ -64,7 +64,7 @@ namespace CYDERA.Framework.Ting
                 {
                     _pagecount = int.Parse(mPageCount.Groups["PageCount"].Value);
                     // Assumes every page is full, e.g. 5 pages × 30 = 150.
-                    _recordcount = (int)Math.Ceiling(_pagecount * _pagesize * 1M);
+                    _recordcount = _pagecount * _pagesize;
                     foreach (Match m in mc)
                     {
                         AudioBooks ab = new AudioBooks();

@@ -82,7 +82,7 @@ namespace CYDERA.Framework.Ting
                         _pagecount = int.Parse(match.Groups["RecordCount"].Value);
                         // The record count is only estimated as pages times page size, e.g. 5
                         // pages gives 60 even if the last page is partial.
-                        _recordcount = (int)Math.Ceiling((decimal)_pagecount * (decimal)PageSize);                        
+                        _recordcount = _pagecount * PageSize;
                         foreach (Match m in mc)
                         {
                             AudioBooks ab = new AudioBooks();

@@ -69,14 +69,14 @@ namespace CYDERA.Framework.Ting
             List<AudioBooks> list = new List<AudioBooks>();
             // The keyword is URL-encoded as GB2312 because the site decodes query strings in that
             // encoding; UTF-8 encoding would search for different bytes.
-            string html = CYDERA.Framework.Misc.ServiceHelper.GetHtml(string.Format(string.Format("http://www.520tingshu.com/search.asp?page={0}&searchword={1}&searchtype=-1",PageIndex,HttpUtility.UrlEncode(Keyword,Encoding.GetEncoding("GB2312"))), new object[0]), System.Text.Encoding.GetEncoding("GB2312"));
+            string html = CYDERA.Framework.Misc.ServiceHelper.GetHtml(string.Format("http://www.520tingshu.com/search.asp?page={0}&searchword={1}&searchtype=-1",PageIndex,HttpUtility.UrlEncode(Keyword,Encoding.GetEncoding("GB2312"))), System.Text.Encoding.GetEncoding("GB2312"));
             if (html != "")
             {
                 // Tabs and CRLF pairs are stripped and whitespace between tags collapsed so the
                 // single-line patterns below can match across the site's formatting.
                 html = html.Replace("\t","").Replace("\r\n","");
                 html = Regex.Replace(html, @">\s+<", "><");
-                Match match = Regex.Match(html, string.Format(@"共 (?<RecordCount>[\d]*) 条", HttpUtility.UrlEncode(Keyword, Encoding.GetEncoding("GB2312"))), RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                Match match = Regex.Match(html, @"共 (?<RecordCount>[\d]*) 条", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 MatchCollection mc = Regex.Matches(html, @"<li><dl><dt class=""pic""><a href=""/book/book(?<Number>[\d]*).html"" target=""_blank"">" +
                     @"<span class=""Videopy""></span><img src=""/pic/uploadimg/(?<ImagePath>([\d]{4}-[\d]{1,2}/)?[\d]*.[\w]*)"" class=""pics2"" alt=""(?<Title>[\s\S]+?)"" /></a></dt>" +
                     @"<dd class=""bt""><h2><a href=""/book/book[\d]+.html"" title=""[\s\S]+?"">[\s\S]+?</a></h2>(?<Hot>[\d]+)<b>℃</b></dd>" +

@@ -108,7 +108,7 @@ namespace CYDERA.Framework.Ting
                         this._pagecount = int.Parse(m_count.Groups["RecordCount"].Value);
                         // This is an estimate of full pages times page size. For example, 5 pages
                         // gives 5 * 12 = 60, even if the last page holds fewer books.
-                        this._recordcount = (int)Math.Ceiling(this._pagecount * (decimal)this._pagesize);
+                        this._recordcount = this._pagecount * this._pagesize;
                         foreach (Match m in mc)
                         {
                             AudioBooks ab = new AudioBooks();

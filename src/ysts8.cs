@@ -86,10 +86,10 @@ namespace CYDERA.Framework.Ting
             // Totals are reset so that an empty or failed search reports zero.
             this.RecordCount = 0; this.PageCount = 0;
             List<AudioBooks> item = new List<AudioBooks>();
-            string html = ServiceHelper.GetHtml(string.Format(string.Format("https://www.ysts8.net/Ys_so.asp?keyword={0}&page={1}", HttpUtility.UrlEncode(Keyword, Encoding.GetEncoding("GB2312")), PageIndex)), Encoding.GetEncoding("GB2312"));
+            string html = ServiceHelper.GetHtml(string.Format("https://www.ysts8.net/Ys_so.asp?keyword={0}&page={1}", HttpUtility.UrlEncode(Keyword, Encoding.GetEncoding("GB2312")), PageIndex), Encoding.GetEncoding("GB2312"));
             if (html != "")
             {
-                Match m_count = Regex.Match(html, string.Format(@"共[\d]+/(?<PageCount>[\d]*)页", HttpUtility.UrlEncode(Keyword, Encoding.GetEncoding("GB2312"))), RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                Match m_count = Regex.Match(html, @"共[\d]+/(?<PageCount>[\d]*)页", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 MatchCollection mc = Regex.Matches(html, @"<li><a href='/Yshtml/Ys(?<Number>[\d]+).html'>(?<Title>[\s\S]+?)<span><br>(?<Announcer>[\s\S]+?)／状态:(?<Status>[\s\S]+?)</span></a></li>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 // Results are filled only if the "共x/y页" counter and at least one entry both
                 // match. The y value becomes PageCount.
