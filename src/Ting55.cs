@@ -171,10 +171,10 @@ namespace CYDERA.Framework.Ting
             postarray.Add(new DictionaryEntry("bookId", s[0]));
             postarray.Add(new DictionaryEntry("isPay", "0"));
             postarray.Add(new DictionaryEntry("page", s[1]));
-            string jsonreslt = ServiceHelper.Post("https://ting55.com/glink", postarray, Encoding.UTF8);
-            if (jsonreslt != "")
+            string jsonresult = ServiceHelper.Post("https://ting55.com/glink", postarray, Encoding.UTF8);
+            if (jsonresult != "")
             {
-                JObject jo = (JObject)JsonConvert.DeserializeObject(jsonreslt);
+                JObject jo = (JObject)JsonConvert.DeserializeObject(jsonresult);
                 // A status of -1 means no link; an empty "ourl" falls back to "url".
                 if (jo["status"].ToString() != "-1")
                 {

@@ -181,10 +181,10 @@ namespace CYDERA.Framework.Ting
                             ServiceHelper.SetAllowUnsafeHeaderParsing20(true);
                             // The chapter page is sent as the referer for the player endpoint.
                             string sJson = ServiceHelper.Post("http://m.ting56.com/fonhen_player/tingchina.php", args, Encoding.UTF8, string.Format("http://m.ting56.com/video/{0}.html", Number));
-                            JObject jo123 = sJson != "" ? JObject.Parse(sJson) : null;
-                            if (jo123 != null && jo123["status"].ToString() == "1")
+                            JObject jo = sJson != "" ? JObject.Parse(sJson) : null;
+                            if (jo != null && jo["status"].ToString() == "1")
                             {
-                                return jo123["url"].ToString();
+                                return jo["url"].ToString();
                             }
                         }
                         else

@@ -73,13 +73,12 @@ namespace CYDERA.Framework.Ting
                 if (html != "")
                 {
                     html = html.Replace("\t", "").Replace("\r\n", "");
-                    // The pager shows current/total pages, so the captured group is the page count
-                    // despite its name.
-                    Match match = Regex.Match(html, @"页次 [\d]*/(?<RecordCount>[\d]*)</div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    // The pager shows current/total pages; the total is the page count.
+                    Match match = Regex.Match(html, @"页次 [\d]*/(?<PageCount>[\d]*)</div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                     MatchCollection mc = Regex.Matches(html,"<div class=\"bookbox\" bookid=\"(?<Number>[\\d]*)\"><div class=\"bookimg\"><img src=\"http://cdn1.tinggs.com/pic/dc.gif\" orgsrc=\"http://cdn1.tinggs.com/pic/upload/(?<ImagePath>([\\d]{4}-[\\d]{1,2}/)?[\\d]*.[\\w]*)\"></div><div class=\"bookinfo\"><h4 class=\"bookname\">(?<Title>[\\s\\S]*?)</h4><div class=\"author\">作者：(?<Author>[\\s\\S]*?)&nbsp;&nbsp;&nbsp;播音:(?<Announcer>[\\s\\S]*?)</div><div class=\"cl0\"></div><div class=\"update\"><span>状态：</span>(?<Status>[\\u4e00-\\u9fa5]*)</div><div class=\"intro_line\"><span>简介：</span>(?<Summary>[\\s\\S]*?)</div></div></div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                     if (mc.Count > 0 && match.Success)
                     {
-                        _pagecount = int.Parse(match.Groups["RecordCount"].Value);
+                        _pagecount = int.Parse(match.Groups["PageCount"].Value);
                         // The record count is only estimated as pages times page size, e.g. 5
                         // pages gives 60 even if the last page is partial.
                         _recordcount = _pagecount * PageSize;
@@ -152,10 +151,10 @@ namespace CYDERA.Framework.Ting
                 }
                 if (string.IsNullOrEmpty(ab.Announcer))
                 {
-                    Match matchAnncouncer = Regex.Match(html, @"<div>播音：<span>(?<Announcer>[\s\S]*?)</span></div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                    if (matchAnncouncer.Success)
+                    Match matchAnnouncer = Regex.Match(html, @"<div>播音：<span>(?<Announcer>[\s\S]*?)</span></div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    if (matchAnnouncer.Success)
                     {
-                        ab.Announcer = matchAnncouncer.Groups["Announcer"].Value;
+                        ab.Announcer = matchAnnouncer.Groups["Announcer"].Value;
                     }
                 }
                 if (string.IsNullOrEmpty(ab.Other))

@@ -132,10 +132,10 @@ namespace CYDERA.Framework.Ting
                 }
                 if (string.IsNullOrEmpty(ab.Announcer))
                 {
-                    Match matchAnncouncer = Regex.Match(html, @"<p class=""f8"">播音：(?<Announcer>[\s\S]*?)</p>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                    if (matchAnncouncer.Success)
+                    Match matchAnnouncer = Regex.Match(html, @"<p class=""f8"">播音：(?<Announcer>[\s\S]*?)</p>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    if (matchAnnouncer.Success)
                     {
-                        ab.Announcer = matchAnncouncer.Groups["Announcer"].Value;
+                        ab.Announcer = matchAnnouncer.Groups["Announcer"].Value;
                     }
                 }
                 if (string.IsNullOrEmpty(ab.Other))

@@ -148,10 +148,10 @@ namespace CYDERA.Framework.Ting
                 }
                 if (string.IsNullOrEmpty(ab.Announcer))
                 {
-                    Match matchAnncouncer = Regex.Match(html, @"<span class=""l1""><strong>播&nbsp;&nbsp;&nbsp;&nbsp;讲：</strong><a href=""/search.asp\?searchword=[\s\S]*?"">(?<Announcer>[\s\S]*?)</a>&nbsp;&nbsp;</span>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                    if (matchAnncouncer.Success)
+                    Match matchAnnouncer = Regex.Match(html, @"<span class=""l1""><strong>播&nbsp;&nbsp;&nbsp;&nbsp;讲：</strong><a href=""/search.asp\?searchword=[\s\S]*?"">(?<Announcer>[\s\S]*?)</a>&nbsp;&nbsp;</span>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    if (matchAnnouncer.Success)
                     {
-                        ab.Announcer = matchAnncouncer.Groups["Announcer"].Value;
+                        ab.Announcer = matchAnnouncer.Groups["Announcer"].Value;
                     }
                 }
                 if (string.IsNullOrEmpty(ab.Other))

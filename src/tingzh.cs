@@ -97,15 +97,14 @@ namespace CYDERA.Framework.Ting
                     // Tabs, CRLF and some template leftovers are removed so that the single-line
                     // patterns below can match across what were separate lines.
                     html = html.Replace("\t", "").Replace("\r\n", "").Replace("{else}", "").Replace("search.php?", "");
-                    // The number after the slash in "页次 x/y" is read as the total page count,
-                    // whatever the group is named.
-                    Match m_count = Regex.Match(html, @"</a>页次 [\d]*/(?<RecordCount>[\d]*)</div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    // The number after the slash in "页次 x/y" is the total page count.
+                    Match m_count = Regex.Match(html, @"</a>页次 [\d]*/(?<PageCount>[\d]*)</div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                     MatchCollection mc = Regex.Matches(html, @"<div class=""bookbox"" bookid=""(?<Number>[\d]*)""><div class=""bookimg""><img src=""/templets/m/images/dc.jpg"" orgsrc=""https://www.tingzh.com/uploads/allimg/(?<ImagePath>[\d]{6}/[\d\w]+.[\w]+)""></div><div class=""bookinfo""><h4 class=""bookname"">(?<Title>[\s\S]+?)</h4><div class=""author"">作者：<a href='/searchword=[\s\S]+?'>(?<Author>[\s\S]+?)</a>&nbsp;" + "\u00A0\u00A0\u00A0" + @"播音:(?<Announcer>[\s\S]+?)</div><div class=""cl0""></div><div class=""update""><span>状态：</span>(?<Status>[一-龥]*)</div><div class=""intro_line""><span>简介：</span>(?<Summary>[\s\S]+?)</div></div></div>", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                     // Counts and items are filled only when both the page counter and at least one
                     // book match. Otherwise the caller gets an empty list and zero totals.
                     if (mc.Count > 0 && m_count.Success)
                     {
-                        this._pagecount = int.Parse(m_count.Groups["RecordCount"].Value);
+                        this._pagecount = int.Parse(m_count.Groups["PageCount"].Value);
                         // This is an estimate of full pages times page size. For example, 5 pages
                         // gives 5 * 12 = 60, even if the last page holds fewer books.
                         this._recordcount = this._pagecount * this._pagesize;

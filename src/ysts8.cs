@@ -174,13 +174,13 @@ namespace CYDERA.Framework.Ting
                     int endindex = html.IndexOf("|更新时间");
                     if (index >= 0 && endindex > index)
                     {
-                        string[] Author = html.Substring(index, (endindex - index)).Replace(string.Format("<h1>{0}</h1>", ab.Title), "").Replace("全集", "").Replace("作者:", "").Replace("播音:", "").Split('|');
+                        string[] names = html.Substring(index, (endindex - index)).Replace(string.Format("<h1>{0}</h1>", ab.Title), "").Replace("全集", "").Replace("作者:", "").Replace("播音:", "").Split('|');
                         // Both fields are assigned only when exactly one separator was found, so
                         // that a mis-split never mixes them up.
-                        if (Author.Length == 2)
+                        if (names.Length == 2)
                         {
-                            ab.Author = Author[0];
-                            ab.Announcer = Author[1];
+                            ab.Author = names[0];
+                            ab.Announcer = names[1];
                         }
                     }
                 }
